@@ -343,10 +343,11 @@ namespace GameModDownloader
             }
         }
         /// <summary>
-        /// Appends without clearing, so a second load of the game list doubles the entries.
+        /// Replaces the whole list, so a second load of the game list shows each game once.
         /// </summary>
         private void AddtoSupportedGames(List<GameInfo> gameList)
         {
+            this._supportedGames.Clear();
             foreach (GameInfo game in gameList)
             {
                 this._supportedGames.Add(game);
@@ -417,9 +418,8 @@ namespace GameModDownloader
             bool triggerDownload = _downloadQueue.Count > 0 || CurrentAddOn != null;
             foreach (GameAddOn addon in this.SelectedAddOns)
             {
-                // Duplicates are found by Id in the queue but by reference for the item in
-                // progress.
-                if ((_downloadQueue.Count > 0 && _downloadQueue.FirstOrDefault(i => i.Id == addon.Id) != null) || currentAddOn == addon)
+                // Duplicates are found by Id, in the queue and for the item in progress.
+                if ((_downloadQueue.Count > 0 && _downloadQueue.FirstOrDefault(i => i.Id == addon.Id) != null) || (currentAddOn != null && currentAddOn.Id == addon.Id))
                 {
                     MessageBox.Show("Item is already queued for download", "Game Mod Downlaoder");
                     continue;
@@ -481,9 +481,8 @@ namespace GameModDownloader
                 e.ProgressPercentage);
         }
         /// <summary>
-        /// A failed download stops the chain: DownloadAddOn is not called and the rest of the queue
-        /// waits until the next QueueDownload. CurrentAddOn also stays set, so that call only
-        /// queues and does not start the chain.
+        /// A failed download, like a failed install, clears CurrentAddOn and goes on with the rest
+        /// of the queue.
         /// </summary>
         void downloader_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
@@ -491,6 +490,8 @@ namespace GameModDownloader
             {
                 Status = "Failed";
                 MessageBox.Show(e.Error.Message);
+                CurrentAddOn = null;
+                DownloadAddOn();
             }
             else
             {
@@ -511,17 +512,15 @@ namespace GameModDownloader
         }
         /// <summary>
         /// Unpacks the downloaded zip into the game's install folder from the registry plus the
-        /// category folder. Returns true on success, and also on a zip read error, so the chain
-        /// continues.
+        /// category folder. Returns true on success.
         /// </summary>
         private bool ExtractMod()
         {
             try
             {
                 this.Status = "Extracting";
-                // regKey comes from the last Search, so the game selected then, not the add-on's
-                // own game, sets the target.
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(regKey);
+                // The add-on's own game sets the target.
+                RegistryKey key = Registry.LocalMachine.OpenSubKey(regPath + CurrentAddOn.ParentGame.Reg_Name);
                 if (key != null)
                 {
                     Object result = key.GetValue("InstallLocation");
@@ -572,7 +571,7 @@ namespace GameModDownloader
             catch (Ionic.Zip.ZipException zipEx)
             {
                 MessageBox.Show(zipEx.Message);
-                return true;
+                return false;
             }
             catch (Exception e)
             {
@@ -681,6 +680,7 @@ namespace GameModDownloader
             }
             if (menu.Equals("LogOut"))
             {
+                this.User = null;
                 this.ShowLogin();
             }
             if (menu.Equals("Exit"))

@@ -1,0 +1,7 @@
+using System.Windows;
+namespace GameModDownloader
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,27 @@
+using System.Windows;
+using System.Windows.Controls;
+namespace GameModDownloader
+{
+    /// <summary>
+    /// The view model is made here, not in XAML, so that its constructor shows the sign-in dialog
+    /// first.
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+            this.DataContext = new GameInfoViewModel();
+        }
+
+        private void AddOnList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ((GameInfoViewModel)this.DataContext).SelectionChanged.Execute(AddOnList.SelectedItems);
+        }
+
+        private void ClearButton_Click(object sender, RoutedEventArgs e)
+        {
+            AddOnList.UnselectAll();
+        }
+    }
+}
