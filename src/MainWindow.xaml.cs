@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
 namespace GameModDownloader
 {
     /// <summary>
@@ -12,11 +11,6 @@ namespace GameModDownloader
         {
             InitializeComponent();
             this.DataContext = new GameInfoViewModel();
-        }
-
-        private void AddOnList_SelectionChanged(object sender, SelectionChangedEventArgs e)
-        {
-            ((GameInfoViewModel)this.DataContext).SelectionChanged.Execute(AddOnList.SelectedItems);
         }
 
         private void ClearButton_Click(object sender, RoutedEventArgs e)
