@@ -37,8 +37,12 @@ namespace GameModDownloader.Tests
 
         public void Dispose()
         {
-            this.service.Kill();
-            this.service.WaitForExit();
+            // The process has already exited when a stand-in started by hand holds the port.
+            if (!this.service.HasExited)
+            {
+                this.service.Kill();
+                this.service.WaitForExit();
+            }
         }
     }
 }
