@@ -324,9 +324,8 @@ namespace GameModDownloader
         {
             if (!e.Cancelled && e.Error == null)
             {
-                String result = (string)e.Result;
+                String result = e.Result;
                 JObject json = JObject.Parse(result);
-                JToken meta = json.SelectToken("meta");
                 if (CurrentGame == null)
                 {
                     String objects = json.SelectToken("objects").ToString();
@@ -379,9 +378,8 @@ namespace GameModDownloader
         {
             if (!e.Cancelled && e.Error == null)
             {
-                String result = (string)e.Result;
+                String result = e.Result;
                 JObject json = JObject.Parse(result);
-                JToken meta = json.SelectToken("meta");
                 String objects = json.SelectToken("objects").ToString();
                 this._addonsList = JsonConvert.DeserializeObject<List<GameAddOn>>(objects);
                 this.AddtoSupportedAddOns(_addonsList);
