@@ -49,7 +49,7 @@ namespace GameModDownloader
         private ObservableCollection<GameInfo> _supportedGames = new ObservableCollection<GameInfo>();
         private ObservableCollection<GameAddOn> _supportedAddOns = new ObservableCollection<GameAddOn>();
         private List<GameAddOn> _selectedAddOns = new List<GameAddOn>();
-        private RelayCommand<object> selectedGameChangedCommand;
+        private RelayCommand<object> selectionChangedCommand;
         private bool canDownload;
         private ICommand downloadCommand;
         private ICommand searchCommand;
@@ -169,11 +169,11 @@ namespace GameModDownloader
         {
             get
             {
-                if (selectedGameChangedCommand == null)
+                if (selectionChangedCommand == null)
                 {
-                    selectedGameChangedCommand = new RelayCommand<object>(AddOnSelectionChanged);
+                    selectionChangedCommand = new RelayCommand<object>(AddOnSelectionChanged);
                 }
-                return selectedGameChangedCommand;
+                return selectionChangedCommand;
             }
         }
         public bool CanDownload
@@ -413,7 +413,7 @@ namespace GameModDownloader
         /// </summary>
         public void QueueDownload()
         {
-            bool triggerDownload = _downloadQueue.Count > 0 || CurrentAddOn != null;
+            bool downloadRunning = _downloadQueue.Count > 0 || CurrentAddOn != null;
             foreach (GameAddOn addon in this.SelectedAddOns)
             {
                 // Duplicates are found by Id, in the queue and for the item in progress.
@@ -425,7 +425,7 @@ namespace GameModDownloader
                 _downloadQueue.Enqueue(addon);
             }
             QueueStatus = String.Format("{0} items queued.", _downloadQueue.Count);
-            if (!triggerDownload)
+            if (!downloadRunning)
             {
                 DownloadAddOn();
             }
@@ -529,10 +529,10 @@ namespace GameModDownloader
                     }
                     else
                     {
-                        string downloadPath = result + @"\" + (this.CurrentAddOn.Category.Name.ToLower() == "mod" ? CurrentAddOn.ParentGame.Mod_Path : CurrentAddOn.ParentGame.Map_Path);
-                        if (!Directory.Exists(downloadPath))
+                        string installPath = result + @"\" + (this.CurrentAddOn.Category.Name.ToLower() == "mod" ? CurrentAddOn.ParentGame.Mod_Path : CurrentAddOn.ParentGame.Map_Path);
+                        if (!Directory.Exists(installPath))
                         {
-                            Directory.CreateDirectory(downloadPath);
+                            Directory.CreateDirectory(installPath);
                         }
                         if (!String.IsNullOrEmpty(filename))
                         {
@@ -543,11 +543,11 @@ namespace GameModDownloader
                                 {
                                     // Entries whose path would land outside the target folder are
                                     // skipped.
-                                    if (!IsInsideFolder(downloadPath, zipEntry.FileName))
+                                    if (!IsInsideFolder(installPath, zipEntry.FileName))
                                     {
                                         continue;
                                     }
-                                    zipEntry.Extract(downloadPath, ExtractExistingFileAction.OverwriteSilently);
+                                    zipEntry.Extract(installPath, ExtractExistingFileAction.OverwriteSilently);
                                 }
                             }
                             // The archive is removed only after every entry is unpacked.
@@ -625,7 +625,7 @@ namespace GameModDownloader
                 return false;
             }
         }
-        private void Navigate(object menu)
+        private void Navigate(object parameter)
         {
             Process.Start(new ProcessStartInfo(ApplicationConstants.SupportUri));
         }
